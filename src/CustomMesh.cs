@@ -113,8 +113,8 @@ internal static class Hang {
     s_hook[piece.name] = h;
     return ", hangs (hook " + h.ToString("0.00") + " m)";
   }
-  [HarmonyPatch(typeof(Player), "UpdatePlacementGhost")]
   internal static class GhostPatch {
+    [HarmonyPatch(typeof(Player), "UpdatePlacementGhost")]
     [HarmonyPostfix]
     private static void Postfix(Player __instance, GameObject ___m_placementGhost, int ___m_placeRayMask) {
       try {
@@ -213,8 +213,8 @@ internal static class Capture {
       b.Append(']'); }
     return b.Append(']').ToString();
   }
-  [HarmonyPatch(typeof(Terminal), "InitTerminal")]
   internal static class Register {
+    [HarmonyPatch(typeof(Terminal), "InitTerminal")]
     [HarmonyPostfix]
     private static void Postfix() {
       try {
