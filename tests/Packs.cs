@@ -3,7 +3,45 @@ using System.IO;
 // The tests' own pieces folder: small OBJ text and JSON sidecars, written before the world starts.
 public static class Packs
 {
+    // A 1 m cube in Blender's Z-up axes, standing on the origin.
+    public const string Cube = "v -0.5 -0.5 0\nv 0.5 -0.5 0\nv 0.5 0.5 0\nv -0.5 0.5 0\nv -0.5 -0.5 1\nv 0.5 -0.5 1\nv 0.5 0.5 1\nv -0.5 0.5 1\n"
+        + "f 1 4 3 2\nf 5 6 7 8\nf 1 2 6 5\nf 2 3 7 6\nf 3 4 8 7\nf 4 1 5 8\n";
+    public const string Box = "{\"center\":[0,0,0.5],\"size\":[1,1,1]}";
+    public const string Snaps = "[{\"name\":\"s_left\",\"position_blender_z_up\":[-0.5,0,0]},{\"name\":\"s_right\",\"position_blender_z_up\":[0.5,0,0]}]";
+
+    public static void Pack(string pieces, string folder, string sidecar, string extra, string role = "wood", string file = "piece_metadata.json")
+    {
+        var dir = Path.Combine(pieces, folder);
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "m.obj"), Cube);
+        File.WriteAllText(Path.Combine(dir, file), "{\"name\":\"" + folder + "\",\"render_parts\":[{\"model\":\"m.obj\",\"material_role\":\"" + role + "\"}]"
+            + (extra.Length > 0 ? "," + extra : "") + "}");
+    }
+
     public static void Write(string pieces)
     {
+        Pack(pieces, "t_wall", null, "\"kind\":\"wall\",\"label\":\"Test wall\",\"box_colliders_blender_z_up\":[" + Box + "],\"snap_points\":" + Snaps
+            + ",\"cost\":[{\"item\":\"Wood\",\"amount\":2},{\"item\":\"Unobtainium\",\"amount\":1}]");
+        Pack(pieces, "t_post", null, "\"kind\":\"post\",\"station\":\"moonforge\",\"box_colliders_blender_z_up\":[" + Box + "]");
+        Pack(pieces, "t_odd", null, "\"kind\":\"spaceship\",\"box_colliders_blender_z_up\":[" + Box + "]");
+        Pack(pieces, "t_base", null, "\"box_colliders_blender_z_up\":[" + Box + "]", "stone", "base_metadata.json");
+        Pack(pieces, "t_diagnostic_probe", null, "\"kind\":\"wall\",\"box_colliders_blender_z_up\":[" + Box + "]");
+        Pack(pieces, "t_decor", null, "\"kind\":\"decor\",\"box_colliders_blender_z_up\":[" + Box + "]", "stone");
+        Pack(pieces, "t_noparts", null, "\"kind\":\"wall\",\"box_colliders_blender_z_up\":[" + Box + "]");
+        File.Delete(Path.Combine(pieces, "t_noparts", "m.obj"));
+        Pack(pieces, "t_nobox", null, "\"kind\":\"wall\"");
+        Pack(pieces, "t_retired", null, "\"kind\":\"wall\",\"box_colliders_blender_z_up\":[" + Box + "]");
+        File.WriteAllText(Path.Combine(pieces, "retired.txt"), "# old\n T_RETIRED \n");
+        Pack(pieces, "t_hidden", null, "\"kind\":\"wall\",\"box_colliders_blender_z_up\":[" + Box + "]");
+        File.WriteAllText(Path.Combine(pieces, "menu_hidden.txt"), "t_hidden # duplicate of t_wall\n");
+        Pack(pieces, "t_bound", null, "\"kind\":\"furniture\",\"station\":\"none\",\"placement_ground_offset_m\":0.5,\"box_colliders_blender_z_up\":[" + Box
+            + "],\"render_parts\":[{\"model\":\"m.obj\",\"material_role\":\"wood\"},{\"model\":\"m.obj\",\"material_role\":\"daub\"}]");
+        File.WriteAllBytes(Path.Combine(pieces, "t_bound", "albedo.png"), System.Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAIAAAABCAYAAAD0In+KAAAAEUlEQVR4nGM4kWLUwCUixwAADVECG7JHIzUAAAAASUVORK5CYII="));
+        File.WriteAllText(Path.Combine(pieces, "t_bound", "material_bindings.json"), "{\"roles\":{\"wood\":{\"albedo\":\"albedo.png\",\"filter\":\"Bilinear\","
+            + "\"wrap\":\"Clamp\",\"texture_scale\":[2,3],\"texture_offset\":[0.5,0.25]}}}");
+        Pack(pieces, "t_broken", null, "\"kind\":\"wall\"");
+        File.WriteAllText(Path.Combine(pieces, "t_broken", "piece_metadata.json"), "{\"name\":\"t_broken\",}");
+        Pack(pieces, "t_fire", null, "\"kind\":\"firepit\",\"box_colliders_blender_z_up\":[" + Box + "],\"effect_anchors\":[{\"name\":\"flame\",\"position_blender_z_up\":[0,0,0.2]}]");
     }
 }

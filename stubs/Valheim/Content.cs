@@ -161,7 +161,8 @@ public static class Content
         cs.m_conversion.Add(new CookingStation.ItemConversion { m_from = raw.GetComponent<ItemDrop>(), m_to = cooked.GetComponent<ItemDrop>(), m_cookTime = 25f });
         menu.Add(cooking);
         menu.Add(Raft());
-        foreach (var p in menu) Prefabs.Add(p);
+        var bench = menu.Find(p => p.name == "piece_workbench").GetComponent<CraftingStation>();
+        foreach (var p in menu) { if (p.GetComponent<CraftingStation>() == null) p.GetComponent<Piece>().m_craftingStation = bench; Prefabs.Add(p); }
         Prefabs.AddRange(Items);
     }
 
