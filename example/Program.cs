@@ -34,6 +34,9 @@ public static class Host
                 var go = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.Euler(0f, a.Length >= 6 ? F(a[5]) : 0f, 0f));
                 Terminal.Print("Spawned " + go.name + " at " + go.transform.position.ToString("F2"));
                 break;
+            case "wait":
+                Loop.Advance(F(a[1]));
+                break;
             default:
                 GameWorld.Terminal.TryRunCommand(line);
                 break;

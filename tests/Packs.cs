@@ -40,6 +40,10 @@ public static class Packs
             "iVBORw0KGgoAAAANSUhEUgAAAAIAAAABCAYAAAD0In+KAAAAEUlEQVR4nGM4kWLUwCUixwAADVECG7JHIzUAAAAASUVORK5CYII="));
         File.WriteAllText(Path.Combine(pieces, "t_bound", "material_bindings.json"), "{\"roles\":{\"wood\":{\"albedo\":\"albedo.png\",\"filter\":\"Bilinear\","
             + "\"wrap\":\"Clamp\",\"texture_scale\":[2,3],\"texture_offset\":[0.5,0.25]}}}");
+        Pack(pieces, "t_bed", null, "\"kind\":\"bed\",\"comfort\":\"bed\",\"comfort_level\":2,\"box_colliders_blender_z_up\":[" + Box
+            + "],\"effect_anchors\":[{\"name\":\"sleep\",\"position_blender_z_up\":[0,0.5,0.4],\"facing_degrees\":90}]");
+        Pack(pieces, "t_chest", null, "\"kind\":\"chest\",\"container_width\":4,\"container_height\":12,\"box_colliders_blender_z_up\":[" + Box + "]");
+        Pack(pieces, "vd_t_pier", null, "\"kind\":\"floor\",\"box_colliders_blender_z_up\":[" + Box + "]");
         Pack(pieces, "t_broken", null, "\"kind\":\"wall\"");
         File.WriteAllText(Path.Combine(pieces, "t_broken", "piece_metadata.json"), "{\"name\":\"t_broken\",}");
         Pack(pieces, "t_fire", null, "\"kind\":\"firepit\",\"box_colliders_blender_z_up\":[" + Box + "],\"effect_anchors\":[{\"name\":\"flame\",\"position_blender_z_up\":[0,0,0.2]}]");

@@ -35,6 +35,13 @@ public sealed class World : IDisposable
         return Since(m);
     }
 
+    // Puts the player at a point of its own, looking north (+z) at eye height.
+    public void At(float x, float z)
+    {
+        GameWorld.Player.transform.position = new UnityEngine.Vector3(x, 0f, z);
+        GameWorld.Look(new UnityEngine.Vector3(x, 1.6f, z + 10f));
+    }
+
     public void Dispose() { try { Directory.Delete(Dir, true); } catch (IOException) { } }
 
     private sealed class Tee : TextWriter

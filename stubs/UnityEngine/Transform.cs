@@ -119,7 +119,6 @@ namespace UnityEngine
             copy.name = srcRoot.name + "(Clone)";
             foreach (var kv in map)
                 if (kv.Key is Component && !(kv.Key is Transform)) CopyFields(kv.Key, kv.Value, map, typeof(Component));
-            CopyFields(srcRoot.transform, copy.transform, map, typeof(Component));
             var t = copy.transform;
             if (posed) { t.localPosition = pos; t.localRotation = rot; if (parent != null) { t.SetParentRaw(parent); t.position = pos; t.rotation = rot; } }
             else if (parent != null)
@@ -138,6 +137,7 @@ namespace UnityEngine
             var go = new GameObject(src.name);
             if (!src.activeSelf) go.SetActive(false);
             go.layer = src.layer; go.tag = src.tag; go.isStatic = src.isStatic;
+            go.transform.localPosition = src.transform.localPosition; go.transform.localRotation = src.transform.localRotation; go.transform.localScale = src.transform.localScale;
             map[src] = go;
             map[src.transform] = go.transform;
             foreach (var c in src.m_components)
@@ -179,11 +179,6 @@ namespace UnityEngine
                     if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
                     f.SetValue(dst, Value(f.GetValue(src), map, 0));
                 }
-            if (src is Transform)
-            {
-                var s = (Transform)src; var d = (Transform)dst;
-                d.localPosition = s.localPosition; d.localRotation = s.localRotation; d.localScale = s.localScale;
-            }
         }
 
         private static object Value(object v, Dictionary<Object, Object> map, int depth)
