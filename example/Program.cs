@@ -9,12 +9,33 @@ using UnityEngine;
 public static class Host
 {
     // Loads the plugin from the given location, with the settings under the working folder.
+    public static TelneRex.Plugin Plugin { get; private set; }
     public static TelneRex.Plugin Load(string location)
     {
         Paths.ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-        var plugin = BepInEx.Bootstrap.Chainloader.LoadPlugin<TelneRex.Plugin>(location);
+        Plugin = BepInEx.Bootstrap.Chainloader.LoadPlugin<TelneRex.Plugin>(location);
         GameWorld.Start();
-        return plugin;
+        return Plugin;
+    }
+
+    private static string Pose(Transform t)
+    {
+        float yaw = Mathf.Repeat(Mathf.Round(t.eulerAngles.y * 10f) / 10f, 360f) + 0f;
+        return t.position.ToString("F2") + " yaw " + yaw.ToString("0.0", CultureInfo.InvariantCulture);
+    }
+
+    private static void Hover(Player player)
+    {
+        var hit = player.GetHoverObject();
+        Terminal.Print("Hover: " + (hit != null ? hit.name + ": " + player.GetHoverText() : "nothing"));
+    }
+
+    // One frame passes, so the ghost of a selected piece follows the crosshair; its pose is printed.
+    private static void Frame(Player player)
+    {
+        Loop.Advance(Loop.Frame);
+        var ghost = player.GetPlacementGhost();
+        if (ghost != null) Terminal.Print("Ghost " + ghost.name + " at " + Pose(ghost.transform));
     }
 
     private static float F(string s) { return float.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture); }
@@ -33,6 +54,50 @@ public static class Host
                 var pos = a.Length >= 5 ? new Vector3(F(a[2]), F(a[3]), F(a[4])) : player.transform.position + player.transform.forward * 3f;
                 var go = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.Euler(0f, a.Length >= 6 ? F(a[5]) : 0f, 0f));
                 Terminal.Print("Spawned " + go.name + " at " + go.transform.position.ToString("F2"));
+                break;
+            case "look":
+                GameWorld.Look(new Vector3(F(a[1]), F(a[2]), F(a[3])));
+                Frame(player);
+                Hover(player);
+                break;
+            case "use":
+                if (!player.Interact(false, false)) Terminal.Print("use: nothing happened");
+                if (player.IsAttached()) Terminal.Print("Seated at " + player.transform.position.ToString("F2"));
+                else Hover(player);
+                break;
+            case "give":
+                var item = ObjectDB.instance.GetItemPrefab(a[1]);
+                if (item == null) { Terminal.Print("give: no item " + a[1]); break; }
+                var given = player.GetInventory().AddItem(item, a.Length > 2 ? int.Parse(a[2], CultureInfo.InvariantCulture) : 1);
+                Terminal.Print("Inventory: " + given.m_stack + " " + a[1]);
+                break;
+            case "useitem":
+                var held = player.GetInventory().GetItem(a[1]);
+                if (held == null) Terminal.Print("useitem: no " + a[1] + " in the inventory");
+                else if (!player.UseItem(held)) Terminal.Print("useitem: nothing happened");
+                break;
+            case "build":
+                var piece = ZNetScene.instance.GetPrefab(a[1]);
+                if (piece == null) { Terminal.Print("build: no piece " + a[1]); break; }
+                player.SetSelectedPiece(piece);
+                Frame(player);
+                break;
+            case "place":
+                var placed = player.PlacePiece();
+                Terminal.Print(placed != null ? "Placed " + placed.name + " at " + Pose(placed.transform) : "place: nothing to place");
+                break;
+            case "remove":
+                if (!player.RemovePiece()) Terminal.Print("remove: no piece under the crosshair");
+                break;
+            case "hold":
+            case "release":
+                if (a[0] == "hold") ZInput.Hold(a[1]); else ZInput.Release(a[1]);
+                Frame(player);
+                break;
+            case "config":
+                var entry = Plugin.Config[a[1].Replace('_', ' '), a[2]];
+                entry.BoxedValue = a[3];
+                Terminal.Print(a[1] + "/" + a[2] + " = " + Convert.ToString(entry.BoxedValue, CultureInfo.InvariantCulture));
                 break;
             case "wait":
                 Loop.Advance(F(a[1]));

@@ -119,7 +119,7 @@ public class CommandTests
     {
         w.At(500f, 0f);
         var o = w.Run("spawn VRH_t_fire 500 0 3", "vrh_hearth");
-        Assert.Contains("  VRH_t_fire @(500.00,0.00,3.00) d=3.00 burning=True fuel=1.00/10.00 wet=False blocked=False smokeBlocked=True smokeInTest=1", o);
+        Assert.Contains("  VRH_t_fire @(500.00,0.00,3.00) d=3.00 burning=False fuel=0.00/10.00 wet=False blocked=False smokeBlocked=True smokeInTest=1", o);
         Assert.Contains("coverRay=clear potLayer=piece_nonsolid", o);
         w.Run("spawn VRH_t_wall 500 2 3");
         Assert.Contains("coverRay=rh_col_0[piece]@1.50m (hits 1)", w.Run("vrh_hearth"));
@@ -149,7 +149,9 @@ public class CommandTests
         Assert.Equal(1, bound.GetInt("_AddSnow"));
         Assert.Equal(FilterMode.Bilinear, bound.GetTexture("_MainTex").filterMode);
         Assert.StartsWith("vrh_mat: unknown 'bogus'.", w.Run("vrh_mat bogus"));
-        Assert.Contains("vrh_mat: vcolor black on 17 materials.", w.Run("vrh_mat vcolor black"));
+        Assert.Contains("vrh_mat: vcolor black on ", w.Run("vrh_mat vcolor black"));
+        var mesh = ZNetScene.instance.GetPrefab("VRH_t_bound").transform.Find("rh_new").GetComponentInChildren<MeshFilter>(true).sharedMesh;
+        Assert.Equal(Color.black, mesh.colors[mesh.vertexCount - 1]);
         w.Run("vrh_mat vcolor none");
 
         TelneRex.MatDiag.Parallax.Value = false; TelneRex.MatDiag.Filter.Value = "Point";

@@ -44,6 +44,23 @@ public static class Packs
             + "],\"effect_anchors\":[{\"name\":\"sleep\",\"position_blender_z_up\":[0,0.5,0.4],\"facing_degrees\":90}]");
         Pack(pieces, "t_chest", null, "\"kind\":\"chest\",\"container_width\":4,\"container_height\":12,\"box_colliders_blender_z_up\":[" + Box + "]");
         Pack(pieces, "vd_t_pier", null, "\"kind\":\"floor\",\"box_colliders_blender_z_up\":[" + Box + "]");
+        Pack(pieces, "t_door", null, "\"kind\":\"door\",\"box_colliders_blender_z_up\":[{\"center\":[0,0,2.1],\"size\":[1.2,0.2,0.2]}],"
+            + "\"interactive_components\":[{\"name\":\"leaf\",\"hinge_blender_z_up\":[-0.5,0,0],\"open_degrees\":100,"
+            + "\"render_parts\":[{\"model\":\"m.obj\",\"material_role\":\"wood\"}],\"box_colliders_blender_z_up\":[{\"center\":[0,0,1],\"size\":[1,0.1,2]}]}]");
+        Pack(pieces, "t_bench", null, "\"kind\":\"furniture\",\"box_colliders_blender_z_up\":[{\"center\":[0,0,0.2],\"size\":[2,0.5,0.4]}],"
+            + "\"effect_anchors\":[{\"name\":\"seat_a\",\"position_blender_z_up\":[-0.5,0,0.4]},{\"name\":\"seat_b\",\"position_blender_z_up\":[0.5,0,0.4],\"facing_degrees\":90}]");
+        Pack(pieces, "t_stand", null, "\"kind\":\"item_stand\",\"stand\":\"weapon\",\"box_colliders_blender_z_up\":[" + Box
+            + "],\"effect_anchors\":[{\"name\":\"item\",\"position_blender_z_up\":[0,-0.6,0.5]}]");
+        Pack(pieces, "t_lamp", null, "\"kind\":\"decor\",\"hangs\":true,\"box_colliders_blender_z_up\":[" + Box
+            + "],\"effect_anchors\":[{\"name\":\"hook\",\"position_blender_z_up\":[0,0,0.8]}]");
+        Pack(pieces, "t_lamp_box", null, "\"kind\":\"decor\",\"hangs\":true,\"box_colliders_blender_z_up\":[" + Box + "]");
+        Pack(pieces, "t_lamp_low", null, "\"kind\":\"decor\",\"hangs\":true,\"box_colliders_blender_z_up\":[{\"center\":[0,0,-0.5],\"size\":[1,1,1]}]");
+        Pack(pieces, "t_ring", null, "\"kind\":\"wall\",\"radius_m\":4,\"angle_degrees\":22.5,\"circle_center_blender_z_up\":[0,4,0],"
+            + "\"box_colliders_blender_z_up\":[{\"center\":[0,0,1],\"size\":[1.5,0.2,2]}]");
+        Pack(pieces, "t_hearth", null, "\"kind\":\"firepit\",\"box_colliders_blender_z_up\":[{\"center\":[0,0,0.15],\"size\":[1.6,1.6,0.3]}],"
+            + "\"effect_anchors\":[{\"name\":\"flame\",\"position_blender_z_up\":[0,0,0.3]},{\"name\":\"spit_a\",\"position_blender_z_up\":[0.6,0,0.7]},"
+            + "{\"name\":\"spit_b\",\"position_blender_z_up\":[-0.6,0,0.7]},{\"name\":\"spit_c\",\"position_blender_z_up\":[0,0.6,0.7]}]");
+        Pack(pieces, "t_fort", null, "\"kind\":\"fort_wall\",\"box_colliders_blender_z_up\":[" + Box + "]");
         Pack(pieces, "t_broken", null, "\"kind\":\"wall\"");
         File.WriteAllText(Path.Combine(pieces, "t_broken", "piece_metadata.json"), "{\"name\":\"t_broken\",}");
         Pack(pieces, "t_fire", null, "\"kind\":\"firepit\",\"box_colliders_blender_z_up\":[" + Box + "],\"effect_anchors\":[{\"name\":\"flame\",\"position_blender_z_up\":[0,0,0.2]}]");

@@ -9,7 +9,7 @@ namespace BepInEx
 {
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
-        protected ConfigFile Config { get; }
+        public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
         public PluginInfo Info { get; }
 

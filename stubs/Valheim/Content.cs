@@ -97,6 +97,9 @@ public static class Content
         var raw = Item("RawMeat", "$item_meat_raw", ItemDrop.ItemData.ItemType.Material, 20);
         var cooked = Item("CookedMeat", "$item_meat_cooked", ItemDrop.ItemData.ItemType.Consumable, 20);
         var hammer = Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1);
+        Gear("ShieldWood", "$item_shield_wood", ItemDrop.ItemData.ItemType.Shield, 3);
+        Gear("SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 0);
+        Gear("Battleaxe", "$item_battleaxe", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 0);
         var table = hammer.AddComponent<PieceTable>();
         hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
 
@@ -231,7 +234,6 @@ public static class Content
         var fp = go.AddComponent<Fireplace>();
         fp.m_name = go.GetComponent<Piece>().m_name;
         fp.m_fuelItem = fuel.GetComponent<ItemDrop>();
-        fp.m_startFuel = 1f;
         var fire = Child(go, "_enabled", new Vector3(0f, height, 0f));
         var flames = Child(fire, "flames", Vector3.zero);
         flames.AddComponent<MeshFilter>().sharedMesh = s_cube;
@@ -268,6 +270,22 @@ public static class Content
         var col = go.AddComponent<BoxCollider>(); col.size = new Vector3(0.3f, 0.3f, 0.3f);
         Items.Add(go);
         return go;
+    }
+
+    // Gear: the model that is held in the hand sits under an "attach" child, with a collider, its
+    // style (the variant) and a particle scaler (the quality).
+    private static void Gear(string name, string display, ItemDrop.ItemData.ItemType type, int variants)
+    {
+        var go = Item(name, display, type, 1);
+        go.GetComponent<ItemDrop>().m_itemData.m_shared.m_variants = variants;
+        var attach = Child(go, "attach", Vector3.zero);
+        var model = Child(attach, "model", new Vector3(0f, 0.3f, 0f));
+        model.transform.localScale = new Vector3(0.1f, 0.6f, 0.05f);
+        model.AddComponent<MeshFilter>().sharedMesh = s_cube;
+        model.AddComponent<MeshRenderer>().sharedMaterial = s_wood;
+        model.AddComponent<BoxCollider>();
+        model.AddComponent<ItemStyle>();
+        Child(attach, "glow", Vector3.zero).AddComponent<ParticleIntensityScaler>();
     }
 
     private static GameObject Raft()

@@ -2,6 +2,7 @@
 // table, ZNet as server or client with its peers, ZRpc ends joined in pairs, ZPackage. The
 // transport is not rebuilt: an RPC reaches its handler at once.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
@@ -123,6 +124,7 @@ public class ZNetView : MonoBehaviour
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
 
     // A second handler under one name throws, as the dictionary does.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Register(string name, Action<long> f) { m_functions.Add(name.GetStableHashCode(), f); }
     public void Register<T>(string name, Action<long, T> f) { m_functions.Add(name.GetStableHashCode(), f); }
     public void Register<T, U>(string name, Action<long, T, U> f) { m_functions.Add(name.GetStableHashCode(), f); }
@@ -219,6 +221,7 @@ public class ZNet : MonoBehaviour
     public List<ZNetPeer> GetPeers() { return m_peers; }
     public ConnectionStatus GetConnectionStatus() { return m_connectionStatus; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnNewConnection(ZNetPeer peer)
     {
         m_peers.Add(peer);
@@ -232,12 +235,14 @@ public class ZNet : MonoBehaviour
         Debug.Log("Peer error: " + m_connectionStatus);
     }
     // The server admits the peer whose info arrived and answers with its own.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
     {
         var peer = m_peers.Find(p => p.m_rpc == rpc);
         if (peer != null) peer.m_uid = pkg.ReadLong();
         rpc.Invoke("PeerInfo", new ZPackage());
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDestroy() { if (instance == this) instance = null; }
 
     // Stand-in: joins a client ZNet to a server ZNet in-process, as a connection would; the client

@@ -2,6 +2,7 @@
 // with its item data, PieceTable, Piece and WearNTear (health in the ZDO, support by a plain rule,
 // rain and water wear). The game's simulation is not rebuilt.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -16,12 +17,14 @@ public class ObjectDB : MonoBehaviour
     public List<GameObject> m_items = new List<GameObject>();
     private readonly Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake() { instance = this; UpdateRegisters(); }
     private void UpdateRegisters()
     {
         m_itemByHash.Clear();
         foreach (var i in m_items) if (i != null) m_itemByHash[i.name.GetStableHashCode()] = i;
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CopyOtherDB(ObjectDB other) { m_items = new List<GameObject>(other.m_items); UpdateRegisters(); }
     public GameObject GetItemPrefab(string name) { return GetItemPrefab(name.GetStableHashCode()); }
     public GameObject GetItemPrefab(int hash) { GameObject g; return m_itemByHash.TryGetValue(hash, out g) ? g : null; }
@@ -34,6 +37,7 @@ public class ZNetScene : MonoBehaviour
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         instance = this;
@@ -218,6 +222,7 @@ public class WearNTear : MonoBehaviour
     private bool IsUnderWater() { return transform.position.y < EnvMan.WaterLevel; }
     private bool IsWet() { return EnvMan.IsWet() && !m_haveRoof || IsUnderWater(); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void GetMaterialProperties(out float maxSupport, out float minSupport, out float horizontalLoss, out float verticalLoss)
     {
         switch (m_materialType)
@@ -263,6 +268,7 @@ public class WearNTear : MonoBehaviour
         return b;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Destroy(HitData hitData = null, bool blockDrop = false)
     {
         if (m_nview != null && m_nview.IsValid()) ZNetScene.instance.Destroy(gameObject);

@@ -3,6 +3,7 @@
 // (Terminal), messages, localization, the game camera and held buttons. Plain: no animation, no
 // movement physics, no HUD.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -169,6 +170,7 @@ public class Player : Humanoid
         UpdatePlacementGhost(false);
     }
     public GameObject GetPlacementGhost() { return m_placementGhost; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdatePlacementGhost(bool flashGuardStone)
     {
         if (m_placementGhost == null) return;
@@ -221,6 +223,7 @@ public class Terminal : MonoBehaviour
     private static readonly object s_print = new object();
 
     protected virtual void Awake() { InitTerminal(); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private static void InitTerminal()
     {
         if (m_terminalInitialized) return;

@@ -2,12 +2,14 @@
 // stands, fireplaces and smoke, crafting and cooking stations, wards) and the ship parts, each with
 // the fields the plugin sets and reads and the game's side of their use, in plain form.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
 public class Switch : MonoBehaviour { }
 public class EffectArea : MonoBehaviour { [Flags] public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4 } public Type m_type; }
 public class ParticleIntensityScaler : MonoBehaviour { public int m_quality = 1; public void SetQuality(int quality) { m_quality = quality; } }
+public class ItemStyle : MonoBehaviour, IEquipmentVisual { public int m_variant; public void Setup(int variant) { m_variant = variant; } }
 public class Ship : MonoBehaviour
 {
     public float m_waterLevelOffset = 1f, m_forceDistance = 1f, m_force = 0.5f, m_damping = 0.05f, m_backwardForce = 0.5f;
@@ -138,7 +140,7 @@ public class SmokeSpawner : MonoBehaviour
 public class Fireplace : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Fire";
-    public float m_startFuel = 0f, m_maxFuel = 10f, m_secPerFuel = 3f;
+    public float m_startFuel = 0f, m_maxFuel = 10f, m_secPerFuel = 300f;
     public float m_coverCheckOffset = 0.5f;
     public GameObject m_enabledObject, m_enabledObjectLow, m_enabledObjectHigh;
     public SmokeSpawner m_smokeSpawner;
@@ -250,6 +252,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     }
     private void RPC_AddFuel(long sender) { }
     // The game's rule: a burning fire at one of the fire check points.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool IsFireLit()
     {
         foreach (var f in FindObjectsOfType<Fireplace>())
