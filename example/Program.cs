@@ -21,7 +21,9 @@ public static class Host
     private static string Pose(Transform t)
     {
         float yaw = Mathf.Repeat(Mathf.Round(t.eulerAngles.y * 10f) / 10f, 360f) + 0f;
-        return t.position.ToString("F2") + " yaw " + yaw.ToString("0.0", CultureInfo.InvariantCulture);
+        var p = t.position;
+        var at = new Vector3(Mathf.Round(p.x * 100f) / 100f + 0f, Mathf.Round(p.y * 100f) / 100f + 0f, Mathf.Round(p.z * 100f) / 100f + 0f);
+        return at.ToString("F2") + " yaw " + yaw.ToString("0.0", CultureInfo.InvariantCulture);
     }
 
     private static void Hover(Player player)
@@ -87,7 +89,11 @@ public static class Host
                 Terminal.Print(placed != null ? "Placed " + placed.name + " at " + Pose(placed.transform) : "place: nothing to place");
                 break;
             case "remove":
+                var hit = player.GetHoverObject();
+                var target = hit != null ? hit.GetComponentInParent<WearNTear>() : null;
+                var name = target != null ? target.name : "";
                 if (!player.RemovePiece()) Terminal.Print("remove: no piece under the crosshair");
+                else Terminal.Print(target ? "remove: " + name + " stays" : "Removed " + name);
                 break;
             case "hold":
             case "release":

@@ -123,8 +123,8 @@ public class CommandTests
         Assert.Contains("coverRay=clear potLayer=piece_nonsolid", o);
         w.Run("spawn VRH_t_wall 500 2 3");
         Assert.Contains("coverRay=rh_col_0[piece]@1.50m (hits 1)", w.Run("vrh_hearth"));
-        o = w.Run("vrh_hearth watch 1");
-        Assert.Contains("vrh_hearth: logging every 4 s for 4 s (BepInEx log, prefix 'vrh_hearth t=').", o);
+        Assert.Contains("vrh_hearth: logging every 4 s for 4 s (BepInEx log, prefix 'vrh_hearth t=').", w.Run("vrh_hearth watch 1"));
+        Assert.Contains("vrh_hearth: logging every 4 s for 6 s", w.Run("vrh_hearth watch 6"));
         o = w.Run("wait 9");
         Assert.Contains("vrh_hearth t=4s", o);
         Assert.Contains("vrh_hearth watch ended.", o);

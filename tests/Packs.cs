@@ -18,6 +18,24 @@ public static class Packs
             + (extra.Length > 0 ? "," + extra : "") + "}");
     }
 
+    // The three mounts in slot order, as the rack's sidecar gives them.
+    public static string Mounts(string g0, string g1, string g2, string forward)
+    {
+        return "[{\"name\":\"shield_saddle\",\"item_group\":\"" + g0 + "\",\"position_unity_xyz\":[0,1.2,0.1],\"forward_unity_xyz\":" + forward + ",\"up_unity_xyz\":[0,1,0]},"
+            + "{\"name\":\"short_weapon_fork\",\"item_group\":\"" + g1 + "\",\"position_unity_xyz\":[-0.6,0.9,0.1],\"forward_unity_xyz\":[0,0,1],\"up_unity_xyz\":[0,1,0]},"
+            + "{\"name\":\"long_weapon_shoe\",\"item_group\":\"" + g2 + "\",\"position_unity_xyz\":[0.6,0.5,0.1],\"forward_unity_xyz\":[0,0,1],\"up_unity_xyz\":[0,1,0]}]";
+    }
+
+    // A strip of 1136 quads: the rack's reviewed 2272 triangles.
+    public static string RackMesh()
+    {
+        var b = new System.Text.StringBuilder();
+        for (int i = 0; i <= 1136; i++) b.Append("v " + (i * 0.001f).ToString(System.Globalization.CultureInfo.InvariantCulture) + " 0 0\nv "
+            + (i * 0.001f).ToString(System.Globalization.CultureInfo.InvariantCulture) + " 0 1\n");
+        for (int i = 0; i < 1136; i++) b.Append("f " + (2 * i + 1) + " " + (2 * i + 3) + " " + (2 * i + 4) + " " + (2 * i + 2) + "\n");
+        return b.ToString();
+    }
+
     public static void Write(string pieces)
     {
         Pack(pieces, "t_wall", null, "\"kind\":\"wall\",\"label\":\"Test wall\",\"box_colliders_blender_z_up\":[" + Box + "],\"snap_points\":" + Snaps
@@ -61,6 +79,9 @@ public static class Packs
             + "\"effect_anchors\":[{\"name\":\"flame\",\"position_blender_z_up\":[0,0,0.3]},{\"name\":\"spit_a\",\"position_blender_z_up\":[0.6,0,0.7]},"
             + "{\"name\":\"spit_b\",\"position_blender_z_up\":[-0.6,0,0.7]},{\"name\":\"spit_c\",\"position_blender_z_up\":[0,0.6,0.7]}]");
         Pack(pieces, "t_fort", null, "\"kind\":\"fort_wall\",\"box_colliders_blender_z_up\":[" + Box + "]");
+        Pack(pieces, "shield_weapon_rack", null, "\"kind\":\"furniture\",\"box_colliders_blender_z_up\":[{\"center\":[0,0.3,1],\"size\":[2,0.1,2]}],"
+            + "\"item_display_mounts\":" + Mounts("shield", "one_handed", "two_handed", "[0,0,1]"));
+        File.WriteAllText(Path.Combine(pieces, "shield_weapon_rack", "m.obj"), RackMesh());
         Pack(pieces, "t_broken", null, "\"kind\":\"wall\"");
         File.WriteAllText(Path.Combine(pieces, "t_broken", "piece_metadata.json"), "{\"name\":\"t_broken\",}");
         Pack(pieces, "t_fire", null, "\"kind\":\"firepit\",\"box_colliders_blender_z_up\":[" + Box + "],\"effect_anchors\":[{\"name\":\"flame\",\"position_blender_z_up\":[0,0,0.2]}]");

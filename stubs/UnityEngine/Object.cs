@@ -309,9 +309,9 @@ namespace UnityEngine
             for (int i = 0; i < frames; i++)
             {
                 Time.deltaTime = Frame;
-                Time.time += Frame;
-                Time.realtimeSinceStartup += Frame;
                 Time.frameCount++;
+                Time.time = (float)(Time.frameCount * (double)Frame);
+                Time.realtimeSinceStartup = Time.time;
                 RunStarts();
                 foreach (var b in s_behaviours.ToArray()) if (Running(b)) Send(b, "Update");
                 foreach (var b in s_behaviours.ToArray()) RunTimers(b);
