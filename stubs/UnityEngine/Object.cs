@@ -18,7 +18,6 @@ namespace UnityEngine
         private string m_name = "";
         internal bool m_destroyed;
         public virtual string name { get { return m_name; } set { m_name = value ?? ""; } }
-        public int GetInstanceID() { return m_id; }
         public override string ToString() { return name + " (" + GetType().FullName + ")"; }
         public override bool Equals(object other) { return ReferenceEquals(this, other) || other == null && m_destroyed; }
         public override int GetHashCode() { return m_id; }
@@ -102,13 +101,7 @@ namespace UnityEngine
         public Transform transform { get; private set; }
         public GameObject gameObject { get { return this; } }
 
-        public GameObject() : this("New Game Object") { }
-        public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] components) : this(name, true)
-        {
-            foreach (var t in components) AddComponent(t);
-        }
-        internal GameObject(string name, bool live)
+        public GameObject(string name)
         {
             this.name = name;
             transform = new Transform();
@@ -233,7 +226,6 @@ namespace UnityEngine
                 if (gameObject != null && gameObject.activeInHierarchy) Loop.EnabledChanged(this, value);
             }
         }
-        public bool isActiveAndEnabled { get { return m_Enabled && gameObject != null && gameObject.activeInHierarchy; } }
     }
 
     public class MonoBehaviour : Behaviour
@@ -247,7 +239,6 @@ namespace UnityEngine
         public void Invoke(string methodName, float time) { m_timers.Add(new Loop.Timer { Method = methodName, Next = Time.time + time, Rate = -1f }); }
         public void CancelInvoke() { m_timers.Clear(); }
         public void CancelInvoke(string methodName) { m_timers.RemoveAll(t => t.Method == methodName); }
-        public bool IsInvoking(string methodName) { return m_timers.Exists(t => t.Method == methodName); }
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var co = new Coroutine { Owner = this, Routine = routine };
@@ -255,9 +246,6 @@ namespace UnityEngine
             if (!co.Done) Loop.s_coroutines.Add(co);
             return co;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Done = true; }
-        public void StopAllCoroutines() { foreach (var c in Loop.s_coroutines) if (c.Owner == this) c.Done = true; }
-        public static void print(object message) { Debug.Log(message); }
     }
 
     public class YieldInstruction { }
@@ -276,7 +264,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static float fixedDeltaTime { get { return Loop.Frame; } }
         public static int frameCount { get; internal set; }
     }
 

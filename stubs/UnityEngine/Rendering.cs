@@ -63,7 +63,6 @@ namespace UnityEngine
             m_submeshes[submesh] = (int[])tris.Clone();
         }
         public uint GetIndexCount(int submesh) { return (uint)m_submeshes[submesh].Length; }
-        public int[] GetTriangles(int submesh) { return (int[])m_submeshes[submesh].Clone(); }
         public void RecalculateBounds()
         {
             if (m_vertices.Length == 0) { bounds = new Bounds(); return; }
@@ -71,16 +70,13 @@ namespace UnityEngine
             foreach (var v in m_vertices) b.Encapsulate(v);
             bounds = b;
         }
-        public void RecalculateNormals() { }
         public void RecalculateTangents() { }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
     }
 
     public sealed class MeshFilter : Component
     {
         [SerializeField] private Mesh m_mesh;
         public Mesh sharedMesh { get { return m_mesh; } set { m_mesh = value; } }
-        public Mesh mesh { get { return m_mesh; } set { m_mesh = value; } }
     }
 
     public class Renderer : Component
@@ -91,8 +87,6 @@ namespace UnityEngine
         public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
         public Material sharedMaterial { get { return m_materials.Length > 0 ? m_materials[0] : null; } set { m_materials = new[] { value }; } }
         public Material[] sharedMaterials { get { return (Material[])m_materials.Clone(); } set { m_materials = value != null ? (Material[])value.Clone() : new Material[0]; } }
-        public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
-        public Material[] materials { get { return sharedMaterials; } set { sharedMaterials = value; } }
         protected virtual Mesh DrawnMesh() { var f = GetComponent<MeshFilter>(); return f != null ? f.sharedMesh : null; }
         // The mesh's box in world space, axis-aligned.
         public Bounds bounds
@@ -124,7 +118,6 @@ namespace UnityEngine
         [SerializeField] private LOD[] m_lods = new LOD[0];
         public int lodCount { get { return m_lods.Length; } }
         public LOD[] GetLODs() { return (LOD[])m_lods.Clone(); }
-        public void SetLODs(LOD[] lods) { m_lods = (LOD[])lods.Clone(); }
     }
 
     public sealed class Shader : Object
@@ -162,11 +155,9 @@ namespace UnityEngine
         public int GetInt(string property) { return (int)Get(property, 0f); }
         public int GetInteger(string property) { return (int)Get(property, 0f); }
         public void SetInt(string property, int value) { m_values[property] = (float)value; }
-        public void SetInteger(string property, int value) { m_values[property] = (float)value; }
         public Color GetColor(string property) { return Get(property, new Color(0f, 0f, 0f, 0f)); }
         public void SetColor(string property, Color value) { m_values[property] = value; }
         public Vector4 GetVector(string property) { return Get(property, new Vector4(0f, 0f, 0f, 0f)); }
-        public void SetVector(string property, Vector4 value) { m_values[property] = value; }
         public Texture GetTexture(string property) { return Get<Texture>(property, null); }
         public void SetTexture(string property, Texture value) { m_values[property] = value; }
         public Vector2 GetTextureScale(string property) { return Get(property + "_ST.scale", Vector2.one); }
@@ -174,7 +165,6 @@ namespace UnityEngine
         public Vector2 GetTextureOffset(string property) { return Get(property + "_ST.offset", Vector2.zero); }
         public void SetTextureOffset(string property, Vector2 value) { m_values[property + "_ST.offset"] = value; }
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
         public void EnableKeyword(string keyword) { if (!m_keywords.Contains(keyword)) m_keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { m_keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) { return m_keywords.Contains(keyword); }
@@ -224,7 +214,6 @@ namespace UnityEngine
             if (colors.Length != m_pixels.Length) throw new ArgumentException("Array size must be width * height.");
             m_pixels = (Color32[])colors.Clone();
         }
-        public Color32 GetPixel32(int x, int y) { return m_pixels[y * width + x]; }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
         public void Apply() { }
         // Reads the active render target's pixels (blank: nothing is rendered) into this texture.

@@ -31,7 +31,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public readonly long UserID; public readonly uint ID;
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
     public static readonly ZDOID None = new ZDOID(0, 0);
-    public bool IsNone() { return UserID == 0 && ID == 0; }
     public bool Equals(ZDOID o) { return o.UserID == UserID && o.ID == ID; }
     public override bool Equals(object o) { return o is ZDOID && Equals((ZDOID)o); }
     public override int GetHashCode() { return UserID.GetHashCode() ^ (int)ID; }
@@ -60,7 +59,6 @@ public class ZDO
     public long GetOwner() { return m_owner; }
     public void SetOwner(long uid) { m_owner = uid; }
     public bool IsOwner() { return ZDOMan.instance != null && m_owner == ZDOMan.GetSessionID(); }
-    public int GetPrefab() { return m_prefab; }
 
     public int GetInt(string name, int defaultValue = 0) { return GetInt(name.GetStableHashCode(), defaultValue); }
     public int GetInt(int hash, int defaultValue = 0) { int v; return m_ints.TryGetValue(hash, out v) ? v : defaultValue; }
@@ -77,7 +75,6 @@ public class ZDO
     public void Set(int hash, byte[] value) { m_bytes[hash] = value; }
     public void Set(string name, string value) { m_strings[name.GetStableHashCode()] = value; }
     public bool RemoveInt(int hash) { return m_ints.Remove(hash); }
-    public bool RemoveFloat(int hash) { return m_floats.Remove(hash); }
     public bool RemoveByteArray(int hash) { return m_bytes.Remove(hash); }
 }
 
@@ -96,7 +93,6 @@ public class ZDOMan
         m_objects[z.m_uid] = z;
         return z;
     }
-    public ZDO GetZDO(ZDOID id) { ZDO z; return m_objects.TryGetValue(id, out z) ? z : null; }
     public void DestroyZDO(ZDO zdo) { if (zdo == null) return; zdo.m_valid = false; m_objects.Remove(zdo.m_uid); }
     // One store: the ZDO is already where every peer reads it; the count tells that it was asked.
     public int m_forcedSends;
@@ -121,7 +117,6 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() { return m_zdo != null && m_zdo.IsValid(); }
     public bool IsOwner() { return IsValid() && m_zdo.IsOwner(); }
     public ZDO GetZDO() { return m_zdo; }
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
 
     // A second handler under one name throws, as the dictionary does.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -129,7 +124,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) { m_functions.Add(name.GetStableHashCode(), f); }
     public void Register<T, U>(string name, Action<long, T, U> f) { m_functions.Add(name.GetStableHashCode(), f); }
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions.Add(name.GetStableHashCode(), f); }
-    public void Unregister(string name) { m_functions.Remove(name.GetStableHashCode()); }
 
     public void InvokeRPC(string method, params object[] parameters) { InvokeRPC(ZDOMan.GetSessionID(), method, parameters); }
     // Delivered at once to this view's handler, with the local session as the sender.

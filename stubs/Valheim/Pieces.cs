@@ -9,7 +9,7 @@ using UnityEngine;
 public interface Hoverable { string GetHoverText(); string GetHoverName(); }
 public interface Interactable { bool Interact(Humanoid user, bool hold, bool alt); bool UseItem(Humanoid user, ItemDrop.ItemData item); }
 public interface IEquipmentVisual { void Setup(int variant); }
-public class HitData { public float m_damage; }
+public class HitData { }
 
 public class ObjectDB : MonoBehaviour
 {
@@ -150,7 +150,7 @@ public class Piece : MonoBehaviour
     public UsageTagFlags m_usage;
     public Requirement[] m_resources = new Requirement[0];
     public CraftingStation m_craftingStation;
-    public bool m_groundOnly, m_groundPiece, m_notOnWood, m_noInWater, m_noClipping;
+    public bool m_groundOnly;
     public int m_comfort;
     public ComfortGroup m_comfortGroup;
     private ZNetView m_nview;

@@ -56,7 +56,6 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
     public bool ContainsItem(ItemDrop.ItemData item) { return m_inventory.Contains(item); }
     public ItemDrop.ItemData GetItem(string name) { foreach (var i in m_inventory) if (i.m_shared.m_name == name || i.m_dropPrefab != null && i.m_dropPrefab.name == name) return i; return null; }
-    public bool AddItem(ItemDrop.ItemData item) { m_inventory.Add(item); return true; }
     // Adds to a stack of the same prefab, else as a new item made from the prefab's data.
     public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
     {

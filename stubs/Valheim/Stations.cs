@@ -203,7 +203,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
     public float m_useDistance = 2f;
-    public float m_rangeBuild = 20f;
     [SerializeField] private bool m_craftRequireRoof = true;
     [SerializeField] private bool m_craftRequireFire;
     [SerializeField] private Transform m_roofCheckPoint, m_connectionPoint;
