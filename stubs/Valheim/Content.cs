@@ -239,7 +239,7 @@ public static class Content
         flames.AddComponent<MeshFilter>().sharedMesh = s_cube;
         flames.AddComponent<MeshRenderer>().sharedMaterial = s_wood;
         fp.m_enabledObject = fire;
-        var smoke = Child(go, "SmokeSpawner", new Vector3(0f, height + 0.5f, 0f));
+        var smoke = Child(go, "SmokeSpawner", new Vector3(0f, height + 1f, 0f));
         fp.m_smokeSpawner = smoke.AddComponent<SmokeSpawner>();
         fp.m_smokeSpawner.m_testMask = LayerMask.GetMask("Default", "static_solid", "piece");
         var heat = Child(go, "FireArea", new Vector3(0f, height, 0f));
