@@ -22,18 +22,18 @@ public class BehaviourTests
         Assert.Contains("Hover: rh_leaf_col_0: Roundhouse: t_door", w.Run("look 700 1 3"));
         w.Run("use", "wait 1");
         Assert.Equal(-1, door.GetComponent<ZNetView>().GetZDO().GetInt("state"));
-        Assert.Equal(260f, pivot.localEulerAngles.y, 2);
+        Assert.Equal(260f, pivot.localRotation.eulerAngles.y, 2);
         w.Run("look 700 2.1 3", "use", "wait 0.2");
-        Assert.InRange(pivot.localEulerAngles.y, 300f, 340f);
+        Assert.InRange(pivot.localRotation.eulerAngles.y, 300f, 340f);
         w.Run("wait 1");
         Assert.True(pivot.localRotation == Quaternion.identity);
 
         door.GetComponent<ZNetView>().GetZDO().Set("state", 5);
         w.Run("wait 1");
-        Assert.Equal(100f, pivot.localEulerAngles.y, 2);
+        Assert.Equal(100f, pivot.localRotation.eulerAngles.y, 2);
         pivot.localRotation = Quaternion.Euler(0f, 45f, 0f);
         w.Run("wait 0.1");
-        Assert.Equal(45f, pivot.localEulerAngles.y, 2);
+        Assert.Equal(45f, pivot.localRotation.eulerAngles.y, 2);
     }
 
     [Fact]

@@ -45,7 +45,7 @@ public class RackTests
             Assert.Equal(1, zdo.GetInt(Key("0_vrhRackRevision")));
             Assert.Equal(110, zdo.GetByteArray(Key("0_itemData"))[0]);
             w.Run("wait 0.6");
-            var view = rack.transform.Find("shield_saddle").GetChild(0);
+            var view = rack.transform.Find("shield_saddle").Cast<Transform>().First();
             Assert.Equal("attach(Clone)", view.name);
             Assert.All(view.GetComponentsInChildren<Collider>(true), c => Assert.False(c.enabled));
             Assert.Equal(2, view.GetComponentInChildren<ItemStyle>().m_variant);
@@ -61,7 +61,7 @@ public class RackTests
             Assert.Equal(0, zdo.GetInt(Key("0_item")));
             Assert.Equal(2, zdo.GetInt(Key("0_vrhRackRevision")));
             w.Run("wait 0.6");
-            Assert.Equal(0, rack.transform.Find("shield_saddle").childCount);
+            Assert.Equal(0, rack.transform.Find("shield_saddle").Cast<Transform>().Count());
         }
         finally { RackGate.ArtVerified = false; }
     }
@@ -125,7 +125,7 @@ public class RackTests
         try
         {
             var ready = Client("ready");
-            ZNet.Connect(server, ready, 7, "ready-host");
+            ZNet.Connect(server, ready, "ready-host");
             Assert.Equal(ZNet.ConnectionStatus.Connected, ready.GetConnectionStatus());
             Assert.True(RackGate.DepositsAllowed());
             Assert.True((bool)admits.GetValue(null));
@@ -141,7 +141,7 @@ public class RackTests
             RackGate.ArtVerified = false;
             var old = Client("old");
             int m = w.Mark();
-            ZNet.Connect(server, old, 8, "old-host");
+            ZNet.Connect(server, old, "old-host");
             Assert.Equal(ZNet.ConnectionStatus.ErrorVersion, old.GetConnectionStatus());
             Assert.Contains("rack: peer old-host reports 'vrh-rack-r13.1|notready' (needs vrh-rack-r13.1|ready).", w.Since(m));
             Assert.Contains("rack: refused old-host: did not confirm the Roundhouse 0.5.19 equipment rack", w.Since(m));
@@ -181,7 +181,7 @@ public class RackTests
     [Fact]
     public void DepositAndRecoveryRefuseWhatTheyCannotRestore()
     {
-        var zdo = ZDOMan.instance.CreateNewZDO(0);
+        var zdo = ZDOMan.instance.CreateNewZDO();
         var player = GameWorld.Player;
         var shield = Give("ShieldWood", 5);
         Assert.False(RackItemStore.TryDeposit(zdo, 0, player, shield));
@@ -254,7 +254,7 @@ public class RackTests
             zdo.SetOwner(ZDOMan.GetSessionID());
             Object.Destroy(other);
         }
-        finally { RackGate.ArtVerified = false; Inv.GetAllItems().Clear(); }
+        finally { RackGate.ArtVerified = false; while (Inv.GetItem("ShieldWood") != null) Inv.RemoveOneItem(Inv.GetItem("ShieldWood")); }
     }
 
     [Fact]
@@ -268,7 +268,7 @@ public class RackTests
             Give("ShieldWood");
             w.Run("look 1450 1.5 2.1", "useitem ShieldWood", "wait 0.6");
             Assert.NotEqual(0, rack.GetComponent<ZNetView>().GetZDO().GetInt(Key("0_item")));
-            Assert.Equal(0, rack.transform.Find("shield_saddle").childCount);
+            Assert.Equal(0, rack.transform.Find("shield_saddle").Cast<Transform>().Count());
         }
         finally { RackGate.ArtVerified = false; SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Vulkan; }
         var ward = new GameObject("ward").AddComponent<PrivateArea>();

@@ -20,7 +20,7 @@ namespace BepInEx
             if (meta == null) throw new InvalidOperationException(type.FullName + " has no [BepInPlugin] attribute.");
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
-            Info = new PluginInfo { Location = Chainloader.PendingLocation ?? type.Assembly.Location, Metadata = meta };
+            Info = new PluginInfo { Location = Chainloader.PendingLocation ?? type.Assembly.Location };
         }
     }
 }

@@ -9,14 +9,12 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     }
 
     public class PluginInfo
     {
         public string Location { get; set; }
-        public BepInPlugin Metadata { get; set; }
     }
 
     public static class Paths

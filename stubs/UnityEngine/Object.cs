@@ -13,14 +13,12 @@ namespace UnityEngine
 
     public class Object
     {
-        private static int s_nextId;
-        private readonly int m_id = ++s_nextId;
         private string m_name = "";
         internal bool m_destroyed;
         public virtual string name { get { return m_name; } set { m_name = value ?? ""; } }
         public override string ToString() { return name + " (" + GetType().FullName + ")"; }
-        public override bool Equals(object other) { return ReferenceEquals(this, other) || other == null && m_destroyed; }
-        public override int GetHashCode() { return m_id; }
+        public override bool Equals(object other) { return ReferenceEquals(this, other); }
+        public override int GetHashCode() { return base.GetHashCode(); }
 
         private static bool Alive(Object o) { return !ReferenceEquals(o, null) && !o.m_destroyed; }
         public static bool operator ==(Object a, Object b)
@@ -33,14 +31,9 @@ namespace UnityEngine
         public static implicit operator bool(Object o) { return Alive(o); }
 
         public static T Instantiate<T>(T original) where T : Object { return Instantiate(original, null, false); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return Instantiate(original, parent, false); }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             return Clone.Make(original, null, false, true, position, rotation);
-        }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return Clone.Make(original, parent, false, true, position, rotation);
         }
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
         {
@@ -48,7 +41,6 @@ namespace UnityEngine
         }
 
         public static void Destroy(Object obj) { DestroyImmediate(obj); }
-        public static void Destroy(Object obj, float delay) { DestroyImmediate(obj); }
         public static void DestroyImmediate(Object obj)
         {
             if (!Alive(obj)) return;
@@ -73,7 +65,6 @@ namespace UnityEngine
                     }
             return list.ToArray();
         }
-        public static T FindObjectOfType<T>() where T : Object { var all = FindObjectsOfType<T>(); return all.Length > 0 ? all[0] : null; }
     }
 
     public static class Resources
@@ -99,7 +90,6 @@ namespace UnityEngine
         public string tag = "Untagged";
         public bool isStatic;
         public Transform transform { get; private set; }
-        public GameObject gameObject { get { return this; } }
 
         public GameObject(string name)
         {
@@ -122,7 +112,6 @@ namespace UnityEngine
             m_active = value;
             Loop.Transition(before);
         }
-        public bool CompareTag(string t) { return tag == t; }
 
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
         public Component AddComponent(Type type)
@@ -133,10 +122,9 @@ namespace UnityEngine
             if (activeInHierarchy) Loop.Wake(c);
             return c;
         }
-        internal void AttachCopy(Component c) { c.gameObject = this; if (c is Transform) { m_components[0] = c; transform = (Transform)c; } else m_components.Add(c); }
+        internal void AttachCopy(Component c) { c.gameObject = this; m_components.Add(c); }
 
         public T GetComponent<T>() { foreach (var c in m_components) if (c is T) return (T)(object)c; return default(T); }
-        public Component GetComponent(Type type) { foreach (var c in m_components) if (type.IsInstanceOfType(c)) return c; return null; }
         public T[] GetComponents<T>() { var l = new List<T>(); foreach (var c in m_components) if (c is T) l.Add((T)(object)c); return l.ToArray(); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { var a = GetComponentsInChildren<T>(includeInactive); return a.Length > 0 ? a[0] : default(T); }
         public Component GetComponentInChildren(Type type, bool includeInactive = false)
@@ -201,13 +189,10 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform { get { return gameObject.transform; } }
         public override string name { get { return gameObject != null ? gameObject.name : base.name; } set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
-        public string tag { get { return gameObject.tag; } set { gameObject.tag = value; } }
         public bool CompareTag(string t) { return gameObject.tag == t; }
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
         public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentInChildren<T>(includeInactive); }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) { return gameObject.GetComponentInChildren(type, includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
         public T GetComponentInParent<T>(bool includeInactive = false) { return gameObject.GetComponentInParent<T>(includeInactive); }
         public override string ToString() { return (gameObject != null ? gameObject.name : "") + " (" + GetType().FullName + ")"; }
@@ -236,8 +221,6 @@ namespace UnityEngine
         {
             m_timers.Add(new Loop.Timer { Method = methodName, Next = Time.time + time, Rate = repeatRate });
         }
-        public void Invoke(string methodName, float time) { m_timers.Add(new Loop.Timer { Method = methodName, Next = Time.time + time, Rate = -1f }); }
-        public void CancelInvoke() { m_timers.Clear(); }
         public void CancelInvoke(string methodName) { m_timers.RemoveAll(t => t.Method == methodName); }
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -264,7 +247,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Debug
@@ -282,10 +264,10 @@ namespace UnityEngine
         internal static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         private static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         private static readonly Dictionary<string, MethodInfo> s_methods = new Dictionary<string, MethodInfo>();
-        private static readonly object s_print = new object();
+        private static int s_frames;
         internal sealed class Timer { internal string Method; internal float Next, Rate; }
 
-        internal static void Print(string line) { lock (s_print) Console.Out.WriteLine(line); }
+        internal static void Print(string line) { Console.Out.WriteLine(line); }
 
         /// Lets game time pass, in frames of 0.02 s: each frame runs pending Starts, Update, due
         /// invokes and coroutines. Advance(0) runs only the pending Starts.
@@ -296,8 +278,8 @@ namespace UnityEngine
             for (int i = 0; i < frames; i++)
             {
                 Time.deltaTime = Frame;
-                Time.frameCount++;
-                Time.time = (float)(Time.frameCount * (double)Frame);
+                s_frames++;
+                Time.time = (float)(s_frames * (double)Frame);
                 Time.realtimeSinceStartup = Time.time;
                 RunStarts();
                 foreach (var b in s_behaviours.ToArray()) if (Running(b)) Send(b, "Update");
@@ -322,7 +304,7 @@ namespace UnityEngine
             foreach (var t in b.m_timers.ToArray())
             {
                 if (!b.m_timers.Contains(t) || Time.time < t.Next - 1e-4f) continue;
-                if (t.Rate > 0f) t.Next += Math.Max(t.Rate, Frame); else b.m_timers.Remove(t);
+                t.Next += Math.Max(t.Rate, Frame);
                 Send(b, t.Method);
                 if (!b) return;
             }

@@ -37,7 +37,6 @@ namespace UnityEngine
         public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
         public Collider collider { get; internal set; }
-        public Transform transform { get { return collider != null ? collider.transform : null; } }
     }
 
     public class Collider : Component
@@ -86,8 +85,6 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
 
         internal static Bounds WorldBox(Transform t, Vector3 center, Vector3 size)
         {
@@ -112,10 +109,6 @@ namespace UnityEngine
             foreach (var h in RaycastAll(origin, direction, maxDistance, layerMask))
                 if (!any || h.distance < hitInfo.distance) { hitInfo = h; any = true; }
             return any;
-        }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
-        {
-            return Raycast(origin, direction, out hitInfo, maxDistance, DefaultRaycastLayers);
         }
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
         {
@@ -186,7 +179,6 @@ namespace UnityEngine
                 if ((c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius) list.Add(c);
             return list.ToArray();
         }
-        public static Collider[] OverlapSphere(Vector3 position, float radius) { return OverlapSphere(position, radius, AllLayers); }
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask)
         {

@@ -42,25 +42,17 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
 
         public Vector3[] vertices { get { return (Vector3[])m_vertices.Clone(); } set { m_vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0]; } }
-        public Vector3[] normals { get { return (Vector3[])m_normals.Clone(); } set { m_normals = value != null ? (Vector3[])value.Clone() : new Vector3[0]; } }
-        public Vector2[] uv { get { return (Vector2[])m_uv.Clone(); } set { m_uv = value != null ? (Vector2[])value.Clone() : new Vector2[0]; } }
         public Color[] colors { get { return (Color[])m_colors.Clone(); } set { m_colors = value != null ? (Color[])value.Clone() : new Color[0]; } }
-        public int[] triangles
-        {
-            get { var l = new List<int>(); foreach (var s in m_submeshes) l.AddRange(s); return l.ToArray(); }
-            set { m_submeshes.Clear(); m_submeshes.Add(value != null ? (int[])value.Clone() : new int[0]); }
-        }
         public int vertexCount { get { return m_vertices.Length; } }
         public int subMeshCount { get { return m_submeshes.Count; } set { while (m_submeshes.Count < value) m_submeshes.Add(new int[0]); if (m_submeshes.Count > value) m_submeshes.RemoveRange(value, m_submeshes.Count - value); } }
         public void SetVertices(List<Vector3> v) { m_vertices = v.ToArray(); }
         public void SetNormals(List<Vector3> n) { m_normals = n.ToArray(); }
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) m_uv = uvs.ToArray(); }
-        public void SetTriangles(List<int> tris, int submesh) { SetTriangles(tris.ToArray(), submesh); }
-        public void SetTriangles(int[] tris, int submesh)
+        public void SetTriangles(List<int> tris, int submesh)
         {
             foreach (var i in tris) if (i < 0 || i >= m_vertices.Length) throw new ArgumentException("triangle index out of range");
             subMeshCount = Math.Max(subMeshCount, submesh + 1);
-            m_submeshes[submesh] = (int[])tris.Clone();
+            m_submeshes[submesh] = tris.ToArray();
         }
         public uint GetIndexCount(int submesh) { return (uint)m_submeshes[submesh].Length; }
         public void RecalculateBounds()
@@ -164,7 +156,6 @@ namespace UnityEngine
         public void SetTextureScale(string property, Vector2 value) { m_values[property + "_ST.scale"] = value; }
         public Vector2 GetTextureOffset(string property) { return Get(property + "_ST.offset", Vector2.zero); }
         public void SetTextureOffset(string property, Vector2 value) { m_values[property + "_ST.offset"] = value; }
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public void EnableKeyword(string keyword) { if (!m_keywords.Contains(keyword)) m_keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { m_keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) { return m_keywords.Contains(keyword); }
@@ -182,12 +173,11 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         private Color32[] m_pixels;
-        public TextureFormat format { get; private set; }
         public bool isReadable { get; private set; } = true;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width; this.height = height; format = textureFormat;
+            this.width = width; this.height = height;
             m_pixels = new Color32[width * height];
         }
         // Decodes PNG or JPEG bytes into this texture, resizing it; false when they cannot be read.
@@ -196,7 +186,7 @@ namespace UnityEngine
             StbImageSharp.ImageResult img;
             try { img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
             catch (Exception) { return false; }
-            width = img.Width; height = img.Height; format = TextureFormat.RGBA32;
+            width = img.Width; height = img.Height;
             m_pixels = new Color32[width * height];
             // Unity's rows run bottom-up, the image's top-down.
             for (int y = 0; y < height; y++)
@@ -215,7 +205,6 @@ namespace UnityEngine
             m_pixels = (Color32[])colors.Clone();
         }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
-        public void Apply() { }
         // Reads the active render target's pixels (blank: nothing is rendered) into this texture.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
@@ -247,13 +236,9 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            return new Sprite();
         }
     }
 

@@ -15,13 +15,9 @@ namespace UnityEngine
         private Quaternion m_localRotation = Quaternion.identity;
         private Vector3 m_localScale = Vector3.one;
 
-        public Transform parent { get { return m_parent; } set { SetParent(value, true); } }
-        public Transform root { get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
-        public int childCount { get { return m_children.Count; } }
-        public Transform GetChild(int index) { return m_children[index]; }
+        public Transform parent { get { return m_parent; } }
         public IEnumerator GetEnumerator() { return m_children.ToArray().GetEnumerator(); }
 
-        public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == m_parent) return;
@@ -45,7 +41,6 @@ namespace UnityEngine
         public Vector3 localPosition { get { return m_localPosition; } set { m_localPosition = value; } }
         public Quaternion localRotation { get { return m_localRotation; } set { m_localRotation = value; } }
         public Vector3 localScale { get { return m_localScale; } set { m_localScale = value; } }
-        public Vector3 localEulerAngles { get { return m_localRotation.eulerAngles; } set { m_localRotation = Quaternion.Euler(value); } }
 
         public Vector3 position
         {
@@ -57,7 +52,7 @@ namespace UnityEngine
             get { return m_parent == null ? m_localRotation : m_parent.rotation * m_localRotation; }
             set { m_localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value; }
         }
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
+        public Vector3 eulerAngles { get { return rotation.eulerAngles; } }
         public Vector3 lossyScale { get { return m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale); } }
 
         public Matrix4x4 localToWorldMatrix
@@ -70,20 +65,17 @@ namespace UnityEngine
         }
         public Matrix4x4 worldToLocalMatrix { get { return localToWorldMatrix.inverse; } }
 
-        public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
+        public Vector3 forward { get { return rotation * Vector3.forward; } }
         public Vector3 up { get { return rotation * Vector3.up; } }
-        public Vector3 right { get { return rotation * Vector3.right; } }
 
         public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
         public Vector3 TransformVector(Vector3 v) { return localToWorldMatrix.MultiplyVector(v); }
-        public void LookAt(Vector3 worldPosition) { LookAt(worldPosition, Vector3.up); }
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        public void LookAt(Vector3 worldPosition)
         {
             var d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
+            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, Vector3.up);
         }
-        public void LookAt(Transform target) { LookAt(target.position); }
 
         public Transform Find(string path)
         {
@@ -107,25 +99,26 @@ namespace UnityEngine
     {
         internal static T Make<T>(T original, Transform parent, bool worldStays, bool posed, Vector3 pos, Quaternion rot) where T : Object
         {
-            if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject srcRoot = original is GameObject ? (GameObject)(Object)original : original is Component ? ((Component)(Object)original).gameObject : null;
-            if (srcRoot == null) return (T)CopyAsset(original);
+            var srcRoot = original as GameObject;
+            if (srcRoot == null) throw new ArgumentException("Only a GameObject is instantiated here.");
             var map = new Dictionary<Object, Object>();
             var copy = CopyTree(srcRoot, map);
+            // The copy stays inactive while it is filled and posed; activating it wakes what is
+            // active in the hierarchy.
+            copy.SetActive(false);
             copy.name = srcRoot.name + "(Clone)";
             foreach (var kv in map)
-                if (kv.Key is Component && !(kv.Key is Transform)) CopyFields(kv.Key, kv.Value, map, typeof(Component));
+                if (kv.Key is Component && !(kv.Key is Transform)) CopyFields(kv.Key, kv.Value, map);
             var t = copy.transform;
-            if (posed) { t.localPosition = pos; t.localRotation = rot; if (parent != null) { t.SetParentRaw(parent); t.position = pos; t.rotation = rot; } }
+            if (posed) { t.localPosition = pos; t.localRotation = rot; }
             else if (parent != null)
             {
-                if (worldStays) { t.SetParentRaw(parent); t.position = srcRoot.transform.position; t.rotation = srcRoot.transform.rotation; }
-                else t.SetParentRaw(parent);
+                t.SetParentRaw(parent);
+                if (worldStays) { t.position = srcRoot.transform.position; t.rotation = srcRoot.transform.rotation; }
             }
             else { t.localPosition = srcRoot.transform.position; t.localRotation = srcRoot.transform.rotation; }
-            if (copy.activeInHierarchy) WakeTree(copy);
-            if (original is GameObject) return (T)(Object)copy;
-            return (T)map[original];
+            copy.SetActive(srcRoot.activeSelf);
+            return (T)(Object)copy;
         }
 
         private static GameObject CopyTree(GameObject src, Dictionary<Object, Object> map)
@@ -151,24 +144,9 @@ namespace UnityEngine
             return go;
         }
 
-        private static void WakeTree(GameObject go)
+        private static void CopyFields(object src, object dst, Dictionary<Object, Object> map)
         {
-            if (!go.activeInHierarchy) return;
-            foreach (var c in go.m_components.ToArray()) if (!c.m_destroyed) Loop.Wake(c);
-            foreach (var ch in go.transform.m_children.ToArray()) WakeTree(ch.gameObject);
-        }
-
-        private static Object CopyAsset(Object o)
-        {
-            var n = (Object)Activator.CreateInstance(o.GetType(), true);
-            CopyFields(o, n, new Dictionary<Object, Object>(), typeof(Object));
-            n.name = o.name + "(Clone)";
-            return n;
-        }
-
-        private static void CopyFields(object src, object dst, Dictionary<Object, Object> map, Type stop)
-        {
-            for (var t = src.GetType(); t != null && t != stop && t != typeof(object); t = t.BaseType)
+            for (var t = src.GetType(); t != typeof(Component); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsInitOnly || f.IsNotSerialized || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;

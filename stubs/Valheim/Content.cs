@@ -244,7 +244,7 @@ public static class Content
         fp.m_smokeSpawner.m_testMask = LayerMask.GetMask("Default", "static_solid", "piece");
         var heat = Child(go, "FireArea", new Vector3(0f, height, 0f));
         heat.layer = LayerMask.NameToLayer("character_trigger");
-        heat.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat | EffectArea.Type.Fire;
+        heat.AddComponent<EffectArea>();
         var trigger = heat.AddComponent<SphereCollider>(); trigger.isTrigger = true; trigger.radius = 3f;
     }
 

@@ -48,7 +48,6 @@ public class ZDO
 {
     public ZDOID m_uid;
     private long m_owner;
-    public int m_prefab;
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, byte[]> m_bytes = new Dictionary<int, byte[]>();
@@ -83,17 +82,15 @@ public class ZDOMan
     public static ZDOMan instance { get; private set; }
     private static long s_sessionID;
     private uint m_next;
-    private readonly Dictionary<ZDOID, ZDO> m_objects = new Dictionary<ZDOID, ZDO>();
     public ZDOMan(long sessionID) { s_sessionID = sessionID; instance = this; }
     public static long GetSessionID() { return s_sessionID; }
-    public ZDO CreateNewZDO(int prefab)
+    public ZDO CreateNewZDO()
     {
-        var z = new ZDO { m_uid = new ZDOID(s_sessionID, ++m_next), m_prefab = prefab };
+        var z = new ZDO { m_uid = new ZDOID(s_sessionID, ++m_next) };
         z.SetOwner(s_sessionID);
-        m_objects[z.m_uid] = z;
         return z;
     }
-    public void DestroyZDO(ZDO zdo) { if (zdo == null) return; zdo.m_valid = false; m_objects.Remove(zdo.m_uid); }
+    public void DestroyZDO(ZDO zdo) { if (zdo != null) zdo.m_valid = false; }
     // One store: the ZDO is already where every peer reads it; the count tells that it was asked.
     public int m_forcedSends;
     public void ForceSendZDO(long peerID, ZDOID id) { m_forcedSends++; }
@@ -108,7 +105,7 @@ public class ZNetView : MonoBehaviour
     private void Awake()
     {
         if (m_forceDisableInit || ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(PrefabName(gameObject.name).GetStableHashCode());
+        m_zdo = ZDOMan.instance.CreateNewZDO();
         if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
     }
     private void OnDestroy() { if (ZNetScene.instance != null && m_zdo != null) ZNetScene.instance.RemoveInstance(m_zdo); }
@@ -121,8 +118,6 @@ public class ZNetView : MonoBehaviour
     // A second handler under one name throws, as the dictionary does.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Register(string name, Action<long> f) { m_functions.Add(name.GetStableHashCode(), f); }
-    public void Register<T>(string name, Action<long, T> f) { m_functions.Add(name.GetStableHashCode(), f); }
-    public void Register<T, U>(string name, Action<long, T, U> f) { m_functions.Add(name.GetStableHashCode(), f); }
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions.Add(name.GetStableHashCode(), f); }
 
     public void InvokeRPC(string method, params object[] parameters) { InvokeRPC(ZDOMan.GetSessionID(), method, parameters); }
@@ -154,13 +149,11 @@ public class ZPackage
     }
     public void Write(int v) { m_writer.Write(v); }
     public void Write(float v) { m_writer.Write(v); }
-    public void Write(long v) { m_writer.Write(v); }
     public void Write(bool v) { m_writer.Write(v); }
     public void Write(byte v) { m_writer.Write(v); }
     public void Write(string v) { m_writer.Write(v ?? ""); }
     public int ReadInt() { return m_reader.ReadInt32(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
-    public long ReadLong() { return m_reader.ReadInt64(); }
     public bool ReadBool() { return m_reader.ReadBoolean(); }
     public byte ReadByte() { return m_reader.ReadByte(); }
     public string ReadString() { return m_reader.ReadString(); }
@@ -182,7 +175,6 @@ public class ZRpc
     public ZRpc(string hostName) { m_socket = new Socket { Host = hostName }; }
     public static void Join(ZRpc a, ZRpc b) { a.m_other = b; b.m_other = a; }
     public ISocket GetSocket() { return m_socket; }
-    public void Register(string name, Action<ZRpc> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T>(string name, Action<ZRpc, T> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Invoke(string method, params object[] parameters)
     {
@@ -198,7 +190,6 @@ public class ZRpc
 public class ZNetPeer
 {
     public ZRpc m_rpc;
-    public long m_uid;
     public ZNetPeer(ZRpc rpc) { m_rpc = rpc; }
 }
 
@@ -230,25 +221,19 @@ public class ZNet : MonoBehaviour
     }
     // The server admits the peer whose info arrived and answers with its own.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
-    {
-        var peer = m_peers.Find(p => p.m_rpc == rpc);
-        if (peer != null) peer.m_uid = pkg.ReadLong();
-        rpc.Invoke("PeerInfo", new ZPackage());
-    }
+    private void RPC_PeerInfo(ZRpc rpc, ZPackage pkg) { rpc.Invoke("PeerInfo", new ZPackage()); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDestroy() { if (instance == this) instance = null; }
 
     // Stand-in: joins a client ZNet to a server ZNet in-process, as a connection would; the client
     // then sends its peer info.
-    public static void Connect(ZNet server, ZNet client, long clientID, string clientHost)
+    public static void Connect(ZNet server, ZNet client, string clientHost)
     {
         var toClient = new ZRpc(clientHost); var toServer = new ZRpc("server");
         ZRpc.Join(toClient, toServer);
         client.m_connectionStatus = ConnectionStatus.Connecting;
         server.OnNewConnection(new ZNetPeer(toClient));
         client.OnNewConnection(new ZNetPeer(toServer));
-        var info = new ZPackage(); info.Write(clientID); info.SetPos(0);
-        toServer.Invoke("PeerInfo", info);
+        toServer.Invoke("PeerInfo", new ZPackage());
     }
 }

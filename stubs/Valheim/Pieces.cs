@@ -188,7 +188,6 @@ public class WearNTear : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         if (m_nview == null || !m_nview.IsValid()) return;
         s_allInstances.Add(this);
-        if (m_nview.GetZDO().GetFloat(ZDOVars.s_health, -1f) < 0f) m_nview.GetZDO().Set(ZDOVars.s_health, m_health);
         InvokeRepeating("UpdateWear", 1f, 1f);
     }
     private void OnDestroy() { s_allInstances.Remove(this); }

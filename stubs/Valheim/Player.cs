@@ -53,7 +53,6 @@ public class Inventory
     public string m_name; public int m_width, m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Inventory(string name, int w, int h) { m_name = name; m_width = w; m_height = h; }
-    public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
     public bool ContainsItem(ItemDrop.ItemData item) { return m_inventory.Contains(item); }
     public ItemDrop.ItemData GetItem(string name) { foreach (var i in m_inventory) if (i.m_shared.m_name == name || i.m_dropPrefab != null && i.m_dropPrefab.name == name) return i; return null; }
     // Adds to a stack of the same prefab, else as a new item made from the prefab's data.
@@ -136,11 +135,7 @@ public class Player : Humanoid
             if (h.distance < bestD && h.collider.GetComponentInParent<Player>() == null) { bestD = h.distance; best = h.collider.gameObject; }
         return best;
     }
-    private static T InParents<T>(GameObject go) where T : class
-    {
-        for (var t = go != null ? go.transform : null; t != null; t = t.parent) { var c = t.gameObject.GetComponent<T>(); if (c != null) return c; }
-        return null;
-    }
+    private static T InParents<T>(GameObject go) where T : class { return go != null ? go.GetComponentInParent<T>() : null; }
     public string GetHoverText() { var h = InParents<Hoverable>(GetHoverObject()); return h != null ? h.GetHoverText() : ""; }
     // The game's E: stands up when seated, else uses what is under the crosshair.
     public bool Interact(bool hold, bool alt)
@@ -201,25 +196,23 @@ public class Terminal : MonoBehaviour
     public delegate void ConsoleEvent(ConsoleEventArgs args);
     public class ConsoleEventArgs
     {
-        public string[] Args; public string FullLine; public Terminal Context;
+        public string[] Args; public Terminal Context;
         public int Length { get { return Args.Length; } }
         public string this[int i] { get { return Args[i]; } }
     }
     public class ConsoleCommand
     {
-        public string Command, Description; public bool IsCheat, IsNetwork, OnlyServer, IsSecret;
+        public string Command, Description; public bool IsSecret;
         private readonly ConsoleEvent m_action;
-        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false,
-                              bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false)
+        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isSecret = false)
         {
-            Command = command; Description = description; m_action = action; IsCheat = isCheat; IsNetwork = isNetwork; OnlyServer = onlyServer; IsSecret = isSecret;
+            Command = command; Description = description; m_action = action; IsSecret = isSecret;
             commands[command.ToLowerInvariant()] = this;
         }
         public void RunAction(ConsoleEventArgs args) { m_action(args); }
     }
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
     private static bool m_terminalInitialized;
-    private static readonly object s_print = new object();
 
     protected virtual void Awake() { InitTerminal(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -229,7 +222,7 @@ public class Terminal : MonoBehaviour
         m_terminalInitialized = true;
         new ConsoleCommand("help", "Shows the commands", args => { foreach (var c in commands.Values) if (!c.IsSecret) args.Context.AddString(c.Command + " - " + c.Description); });
     }
-    public static void Print(string line) { lock (s_print) System.Console.Out.WriteLine(line); }
+    public static void Print(string line) { System.Console.Out.WriteLine(line); }
     public void AddString(string text) { Print(text); }
     public void TryRunCommand(string text)
     {
@@ -237,6 +230,6 @@ public class Terminal : MonoBehaviour
         if (parts.Length == 0) return;
         ConsoleCommand cmd;
         if (!commands.TryGetValue(parts[0].ToLowerInvariant(), out cmd)) { AddString("Unknown command: " + parts[0]); return; }
-        cmd.RunAction(new ConsoleEventArgs { Args = parts, FullLine = text, Context = this });
+        cmd.RunAction(new ConsoleEventArgs { Args = parts, Context = this });
     }
 }

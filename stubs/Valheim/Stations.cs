@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 public class Switch : MonoBehaviour { }
-public class EffectArea : MonoBehaviour { [Flags] public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4 } public Type m_type; }
+public class EffectArea : MonoBehaviour { }
 public class ParticleIntensityScaler : MonoBehaviour { public int m_quality = 1; public void SetQuality(int quality) { m_quality = quality; } }
 public class ItemStyle : MonoBehaviour, IEquipmentVisual { public int m_variant; public void Setup(int variant) { m_variant = variant; } }
 public class Ship : MonoBehaviour
@@ -98,7 +98,6 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
     public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
     public List<ItemDrop> m_supportedItems = new List<ItemDrop>();
     private ZNetView m_nview;
-    private GameObject m_visual;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     public string GetHoverName() { return m_name; }
     public string GetHoverText() { return Localization.instance.Localize(m_name + (HaveAttachment() ? " (" + m_nview.GetZDO().GetString("item") + ")" : "\n[<color=yellow><b>$KEY_HotbarUse</b></color>] $piece_itemstand_attach")); }
@@ -119,8 +118,7 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
         m_nview.GetZDO().Set("item", item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name);
         user.GetInventory().RemoveOneItem(item);
         var at = m_attachOther != null ? m_attachOther : transform;
-        m_visual = new GameObject("attached_" + item.m_shared.m_name);
-        m_visual.transform.SetParent(at, false);
+        new GameObject("attached_" + item.m_shared.m_name).transform.SetParent(at, false);
         user.Message(MessageHud.MessageType.Center, "Attached " + item.m_shared.m_name + " at " + at.position.ToString("F2"));
         return true;
     }
@@ -140,7 +138,7 @@ public class SmokeSpawner : MonoBehaviour
 public class Fireplace : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Fire";
-    public float m_startFuel = 0f, m_maxFuel = 10f, m_secPerFuel = 300f;
+    public float m_maxFuel = 10f, m_secPerFuel = 300f;
     public float m_coverCheckOffset = 0.5f;
     public GameObject m_enabledObject, m_enabledObjectLow, m_enabledObjectHigh;
     public SmokeSpawner m_smokeSpawner;
@@ -154,12 +152,17 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         m_solidRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
         if (m_nview == null || !m_nview.IsValid()) return;
-        if (m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, -1f) < 0f) m_nview.GetZDO().Set(ZDOVars.s_fuel, m_startFuel);
+        if (m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, -1f) < 0f) m_nview.GetZDO().Set(ZDOVars.s_fuel, 0f);
         m_nview.Register("RPC_AddFuel", RPC_AddFuel);
         InvokeRepeating("UpdateFireplace", 0f, 2f);
     }
     private float Fuel() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) : 0f; }
     public bool IsBurning() { return Fuel() > 0f && !m_wet; }
+    internal static bool BurningNear(Vector3 point, float range)
+    {
+        foreach (var f in FindObjectsOfType<Fireplace>()) if (f.IsBurning() && Vector3.Distance(f.transform.position, point) <= range) return true;
+        return false;
+    }
     // Wet when it rains and a ray up from the cover point finds nothing; fuel burns down while lit.
     private void UpdateFireplace()
     {
@@ -202,7 +205,6 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
 public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
-    public float m_useDistance = 2f;
     [SerializeField] private bool m_craftRequireRoof = true;
     [SerializeField] private bool m_craftRequireFire;
     [SerializeField] private Transform m_roofCheckPoint, m_connectionPoint;
@@ -210,16 +212,11 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() { return m_name; }
     public string GetHoverText() { return Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use"); }
     public float GetHoverOffset() { return 1f; }
-    // A burning fire within 2 m of the station, when it needs one.
-    private bool HaveFire()
-    {
-        foreach (var f in FindObjectsOfType<Fireplace>()) if (f.IsBurning() && Vector3.Distance(f.transform.position, transform.position) < 2f) return true;
-        return false;
-    }
+    // Used when it needs no fire, or a fire burns within 2 m of it.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold) return false;
-        if (m_craftRequireFire && !HaveFire()) { user.Message(MessageHud.MessageType.Center, "$msg_needfire"); return false; }
+        if (m_craftRequireFire && !Fireplace.BurningNear(transform.position, 2f)) { user.Message(MessageHud.MessageType.Center, "$msg_needfire"); return false; }
         user.Message(MessageHud.MessageType.Center, "Using " + m_name);
         return true;
     }
@@ -254,10 +251,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool IsFireLit()
     {
-        foreach (var f in FindObjectsOfType<Fireplace>())
-            if (f.IsBurning())
-                foreach (var p in m_fireCheckPoints)
-                    if (p != null && Vector3.Distance(p.position, f.transform.position) <= m_fireCheckRadius + 0.5f) return true;
+        foreach (var p in m_fireCheckPoints) if (p != null && Fireplace.BurningNear(p.position, m_fireCheckRadius + 0.5f)) return true;
         return false;
     }
     private string Slot(int i) { return m_nview.GetZDO().GetString("slot" + i); }

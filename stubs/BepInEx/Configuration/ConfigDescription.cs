@@ -7,13 +7,11 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
     }
 
@@ -30,8 +28,6 @@ namespace BepInEx.Configuration
 
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (minValue == null || maxValue == null) throw new ArgumentNullException(minValue == null ? nameof(minValue) : nameof(maxValue));
-            if (minValue.CompareTo(maxValue) > 0) throw new ArgumentException("minValue must not be greater than maxValue.");
             MinValue = minValue; MaxValue = maxValue;
         }
 

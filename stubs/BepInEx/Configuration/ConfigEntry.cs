@@ -18,14 +18,14 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T _value;
-        public T DefaultValue { get; }
+        private readonly T _default;
         public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
         {
             File = file; Section = section; Key = key;
             Description = description ?? new ConfigDescription("");
-            DefaultValue = defaultValue;
+            _default = defaultValue;
             _value = Clamp(defaultValue);
         }
 
@@ -51,7 +51,7 @@ namespace BepInEx.Configuration
         }
 
         public override Type SettingType { get { return typeof(T); } }
-        internal override object BoxedDefault { get { return DefaultValue; } }
+        internal override object BoxedDefault { get { return _default; } }
 
         public override object BoxedValue
         {

@@ -9,12 +9,10 @@ namespace BepInEx.Configuration
 {
     public class ConfigFile
     {
-        private readonly object _lock = new object();
         private readonly string _path;
+        // Values read back from the file, applied when their setting is bound.
         private readonly Dictionary<(string, string), string> _saved = new Dictionary<(string, string), string>();
-        private readonly List<(string, string)> _savedOrder = new List<(string, string)>();
         private readonly Dictionary<(string, string), ConfigEntryBase> _entries = new Dictionary<(string, string), ConfigEntryBase>();
-        private readonly List<string> _sections = new List<string>();
         private readonly List<ConfigEntryBase> _order = new List<ConfigEntryBase>();
 
         public ConfigFile(string path, bool saveOnInit)
@@ -31,26 +29,14 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            if (string.IsNullOrWhiteSpace(section)) throw new ArgumentException("Empty section name.", nameof(section));
-            if (string.IsNullOrWhiteSpace(key)) throw new ArgumentException("Empty key.", nameof(key));
-            section = section.Trim(); key = key.Trim();
-            ConfigEntry<T> entry;
-            lock (_lock)
+            if (_entries.TryGetValue((section, key), out ConfigEntryBase old)) return (ConfigEntry<T>)old;
+            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
+            if (_saved.TryGetValue((section, key), out string text))
             {
-                if (_entries.TryGetValue((section, key), out ConfigEntryBase old))
-                {
-                    if (old is ConfigEntry<T> same) return same;
-                    throw new InvalidOperationException("[" + section + "] " + key + " is already bound as " + old.SettingType.Name + ".");
-                }
-                entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
-                if (_saved.TryGetValue((section, key), out string text))
-                {
-                    try { entry.Load((T)Parse(text, typeof(T))); } catch (Exception) { }
-                }
-                _entries[(section, key)] = entry;
-                if (!_sections.Contains(section)) _sections.Add(section);
-                _order.Add(entry);
+                try { entry.Load((T)Parse(text, typeof(T))); } catch (Exception) { }
             }
+            _entries[(section, key)] = entry;
+            _order.Add(entry);
             Save();
             return entry;
         }
@@ -59,43 +45,33 @@ namespace BepInEx.Configuration
         {
             get
             {
-                lock (_lock)
-                {
-                    if (_entries.TryGetValue((section, key), out ConfigEntryBase e)) return e;
-                }
+                if (_entries.TryGetValue((section, key), out ConfigEntryBase e)) return e;
                 throw new KeyNotFoundException("No setting [" + section + "] " + key + ".");
             }
         }
 
         public void Save()
         {
-            lock (_lock)
+            var sb = new StringBuilder();
+            var sections = new List<string>();
+            foreach (ConfigEntryBase e in _order) if (!sections.Contains(e.Section)) sections.Add(e.Section);
+            foreach (string section in sections)
             {
-                var sb = new StringBuilder();
-                var sections = new List<string>(_sections);
-                foreach ((string section, string _) in _savedOrder) if (!sections.Contains(section)) sections.Add(section);
-                foreach (string section in sections)
+                sb.Append('[').Append(section).Append("]\n\n");
+                foreach (ConfigEntryBase e in _order)
                 {
-                    sb.Append('[').Append(section).Append("]\n\n");
-                    foreach (ConfigEntryBase e in _order)
-                    {
-                        if (e.Section != section) continue;
-                        string desc = e.Description.Description;
-                        if (desc.Length > 0)
-                            foreach (string line in desc.Replace("\r\n", "\n").Split('\n')) sb.Append("## ").Append(line).Append('\n');
-                        sb.Append("# Setting type: ").Append(e.SettingType.Name).Append('\n');
-                        sb.Append("# Default value: ").Append(ToText(e.BoxedDefault)).Append('\n');
-                        if (e.Description.AcceptableValues != null) sb.Append(e.Description.AcceptableValues.ToDescriptionString()).Append('\n');
-                        sb.Append(e.Key).Append(" = ").Append(ToText(e.BoxedValue)).Append("\n\n");
-                    }
-                    // Saved values nobody has bound are kept, so a partial binder does not wipe them.
-                    foreach ((string s, string k) in _savedOrder)
-                        if (s == section && !_entries.ContainsKey((s, k))) sb.Append(k).Append(" = ").Append(_saved[(s, k)]).Append("\n\n");
+                    if (e.Section != section) continue;
+                    string desc = e.Description.Description;
+                    if (desc.Length > 0)
+                        foreach (string line in desc.Replace("\r\n", "\n").Split('\n')) sb.Append("## ").Append(line).Append('\n');
+                    sb.Append("# Setting type: ").Append(e.SettingType.Name).Append('\n');
+                    sb.Append("# Default value: ").Append(ToText(e.BoxedDefault)).Append('\n');
+                    if (e.Description.AcceptableValues != null) sb.Append(e.Description.AcceptableValues.ToDescriptionString()).Append('\n');
+                    sb.Append(e.Key).Append(" = ").Append(ToText(e.BoxedValue)).Append("\n\n");
                 }
-                string dir = Path.GetDirectoryName(_path);
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllText(_path, sb.ToString());
             }
+            Directory.CreateDirectory(Path.GetDirectoryName(_path));
+            File.WriteAllText(_path, sb.ToString());
         }
 
         private void Read()
@@ -107,10 +83,7 @@ namespace BepInEx.Configuration
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2).Trim(); continue; }
                 int eq = line.IndexOf('=');
-                if (eq <= 0) continue;
-                var id = (section, line.Substring(0, eq).Trim());
-                if (!_saved.ContainsKey(id)) _savedOrder.Add(id);
-                _saved[id] = line.Substring(eq + 1).Trim();
+                if (eq > 0) _saved[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
         }
 

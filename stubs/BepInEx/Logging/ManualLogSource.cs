@@ -5,10 +5,9 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        private static readonly object s_lock = new object();
-        public string SourceName { get; }
+        private readonly string m_source;
 
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public ManualLogSource(string sourceName) { m_source = sourceName; }
 
         public void LogInfo(object data) { Write("Info", data); }
         public void LogWarning(object data) { Write("Warning", data); }
@@ -16,8 +15,7 @@ namespace BepInEx.Logging
 
         private void Write(string level, object data)
         {
-            string line = "[" + level.PadRight(7) + ":" + SourceName + "] " + (data == null ? "" : data.ToString());
-            lock (s_lock) Console.Out.WriteLine(line);
+            Console.Out.WriteLine("[" + level.PadRight(7) + ":" + m_source + "] " + (data == null ? "" : data.ToString()));
         }
     }
 }
