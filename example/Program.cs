@@ -79,8 +79,14 @@ public static class Host
                 else if (!player.UseItem(held)) Terminal.Print("useitem: nothing happened");
                 break;
             case "build":
-                var piece = ZNetScene.instance.GetPrefab(a[1]);
-                if (piece == null) { Terminal.Print("build: no piece " + a[1]); break; }
+                var menu = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+                var piece = menu.Find(p => p != null && p.name == a[1]);
+                if (piece == null) { Terminal.Print("build: " + a[1] + " is not in the Hammer's build menu"); break; }
+                var listed = piece.GetComponent<Piece>();
+                var costs = new System.Collections.Generic.List<string>();
+                foreach (var r in listed.m_resources) costs.Add(r.m_resItem.name + " " + r.m_amount);
+                Terminal.Print("Build menu: " + Localization.instance.Localize(listed.m_name) + " costs " + string.Join(", ", costs)
+                    + ", station " + (listed.m_craftingStation != null ? listed.m_craftingStation.name : "none"));
                 player.SetSelectedPiece(piece);
                 Frame(player);
                 break;
@@ -104,6 +110,17 @@ public static class Host
                 var entry = Plugin.Config[a[1].Replace('_', ' '), a[2]];
                 entry.BoxedValue = a[3];
                 Terminal.Print(a[1] + "/" + a[2] + " = " + Convert.ToString(entry.BoxedValue, CultureInfo.InvariantCulture));
+                break;
+            case "join":
+                // Another game joins this world in-process; the example's world stays the server.
+                var client = new GameObject("ZNet " + a[1]);
+                client.SetActive(false);
+                var net = client.AddComponent<ZNet>();
+                net.m_isServer = false;
+                client.SetActive(true);
+                ZNet.instance = GameWorld.Net;
+                ZNet.Connect(GameWorld.Net, net, a[1]);
+                Terminal.Print("Join " + a[1] + ": " + net.GetConnectionStatus());
                 break;
             case "wait":
                 Loop.Advance(F(a[1]));
