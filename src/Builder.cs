@@ -692,7 +692,7 @@ namespace TelneRex
             // Any null return here makes RoleMaterial fall back to the vanilla role material.
             var baseMat = BaseRole(role); if (baseMat == null) return null;
             var tex = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-            if (!tex.LoadImage(File.ReadAllBytes(path))) { Plugin.Warn(path + ": could not decode."); return null; }
+            if (!tex.LoadImage(File.ReadAllBytes(path))) { Plugin.Warn(path + ": could not decode."); UnityEngine.Object.Destroy(tex); s_bound[key] = null; return null; }
             var px = tex.GetPixels32(); for (int i = 0; i < px.Length; i++) px[i].a = 255;  // a bound diffuse map stays opaque
             // Mipmaps are rebuilt after the alpha change, and the texture stays readable.
             tex.SetPixels32(px); tex.Apply(true, false);

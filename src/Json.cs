@@ -90,7 +90,7 @@ namespace TelneRex
 
         private static string Str(string s, ref int i)
         {
-            if (s[i] != '"') throw new FormatException("string expected at " + i);
+            if (i >= s.Length || s[i] != '"') throw new FormatException("string expected at " + i);
             i++;
             var sb = new StringBuilder();
             while (i < s.Length)
@@ -98,6 +98,7 @@ namespace TelneRex
                 char c = s[i++];
                 if (c == '"') return sb.ToString();
                 if (c != '\\') { sb.Append(c); continue; }
+                if (i >= s.Length) break;
                 char e = s[i++];
                 switch (e)
                 {
@@ -108,7 +109,7 @@ namespace TelneRex
                     case 'f': sb.Append('\f'); break;
                     // Takes exactly the next four hex digits as one UTF-16 unit; a surrogate pair
                     // arrives as two escapes and is appended in order.
-                    case 'u': sb.Append((char)int.Parse(s.Substring(i, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture)); i += 4; break;
+                    case 'u': if (i + 4 > s.Length) throw new FormatException("unterminated string"); sb.Append((char)int.Parse(s.Substring(i, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture)); i += 4; break;
                     // Covers \" \\ and \/, and also passes any other escaped character through
                     // unchanged.
                     default: sb.Append(e); break;

@@ -80,9 +80,7 @@ namespace TelneRex
                         // as above it.
                         bool under = p.x >= lb.min.x - 0.05f && p.x <= lb.max.x + 0.05f
                                   && p.z >= lb.min.z - 0.05f && p.z <= lb.max.z + 0.05f;
-                        // A top up to 2 cm below the attach point passes here, but the range check
-                        // further down drops it.
-                        if (!under || lb.max.y < p.y - 0.02f) continue;  // must contain the attach point, not sit below it
+                        if (!under || lb.max.y < p.y) continue;  // must contain the attach point, not sit below it
                         if (lb.max.y < best) best = lb.max.y;
                     }
                     string msg = "seat calibration: " + name + " attach " + F(p.x) + "," + F(p.y) + "," + F(p.z)
